@@ -212,6 +212,7 @@ namespace TorneLia
                 {
                     // Start the thread with log messages.
                     isSendMessagesThreadStopped = false;
+                    isSendMessagesThreadRunning = true;
                     // A new thread is created each time Write finds no sender running. It is a
                     // background thread, so it does not keep the process alive.
                     sendMessagesThread = new Thread(this.doWork);
@@ -225,9 +226,6 @@ namespace TorneLia
         // Sending log messages thread method body.
         private void doWork()
         {
-            // Set inside the thread body, and cleared below when the loop ends.
-            isSendMessagesThreadRunning = true;
-
             try
             {
                 while (!isSendMessagesThreadStopped)
