@@ -221,6 +221,9 @@ namespace TorneLia
                     sendMessagesThread.Start();
                 }
             }
+
+            // Tell NLog the entry is handled; the sender thread delivers it later.
+            logEvent.Continuation(null);
         }
 
         // Sending log messages thread method body.
@@ -268,8 +271,9 @@ namespace TorneLia
                                             logMessages.Dequeue();
                                         }
 
-                                        // Reset the connection fail counter.
+                                        // Reset the connection fail counter and mark the server reachable.
                                         connectionFailCount = 0;
+                                        isServerReachable = true;
                                     }
 
                                     // Server does not accept client.
@@ -295,8 +299,8 @@ namespace TorneLia
                                         break;
                                     }
 
-                                    // Service not available, can not process this time.
-                                    if (statusCode == HttpStatusCode.ServiceUnavailable)
+                                    // Service not available or reply not understood, can not process this time.
+                                    else
                                     {
                                         // Increment number of fails to connect to log server.
                                         connectionFailCount++;
@@ -311,11 +315,12 @@ namespace TorneLia
                                 }
 
                                 // If server is disconnected and fail count has reached the limit.
-                                if (connectionFailCount == MAX_CONNECTION_FAILS)
+                                if (connectionFailCount >= MAX_CONNECTION_FAILS)
                                 {
                                     // The counter is reset only by a successful or BadRequest
                                     // reply, so 100 failures in a row mark the server unreachable.
-                                    // The thread waits 5 s, then disconnects and reconnects.
+                                    // The thread waits 5 s, then disconnects and reconnects, and
+                                    // does so again after each further failure.
                                     isServerReachable = false;
                                     Thread.Sleep(5000);
                                     break;
@@ -463,8 +468,8 @@ namespace TorneLia
             // Any other failure yields a not acceptable status code.
             catch (Exception)
             {
-                // NotAcceptable matches no branch in doWork, so the message stays at the head of
-                // the queue and the fail count is unchanged.
+                // doWork counts NotAcceptable as a failure, and the message stays at the head of
+                // the queue.
                 statusCode = HttpStatusCode.NotAcceptable;
             }
 
@@ -509,9 +514,8 @@ namespace TorneLia
         // Get HTTP status code from log server response.
         private HttpStatusCode getStatusCode(string response)
         {
-            // Any three-digit reply other than 200 maps to InternalServerError, e.g. "404" gives
-            // InternalServerError, which stops the sender as an incorrect request. A reply under
-            // three characters or not numeric gives NotAcceptable.
+            // A three-digit reply gives its own status code, e.g. "503" gives ServiceUnavailable. A
+            // reply under three characters or not numeric gives NotAcceptable.
             HttpStatusCode statusCode = HttpStatusCode.InternalServerError;
 
             try
@@ -522,11 +526,8 @@ namespace TorneLia
                 // Parse status code to int.
                 int statusCodeInt = int.Parse(statusCodeString);
 
-                // Check for HTTP OK code.
-                if (statusCodeInt == 200)
-                {
-                    statusCode = HttpStatusCode.OK;
-                }
+                // Convert to the HTTP status code.
+                statusCode = (HttpStatusCode)statusCodeInt;
             }
 
             // If anything fails then return not acceptable status code.

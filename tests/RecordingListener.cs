@@ -8,16 +8,18 @@ using System.Threading.Tasks;
 
 namespace TorneLia.Tests
 {
-    // Loopback listener that records each request line and answers every one with a given code.
+    // Loopback listener that records each request line and answers them with the given replies in
+    // turn, the last one repeated.
     public sealed class RecordingListener : IDisposable
     {
         private readonly TcpListener listener;
-        private readonly string reply;
+        private readonly string[] replies;
         private readonly List<string> lines = new List<string>();
+        private int connections;
 
-        public RecordingListener(int port, string reply)
+        public RecordingListener(int port, params string[] replies)
         {
-            this.reply = reply;
+            this.replies = replies;
             listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();
             Task.Run(acceptClients);
@@ -51,6 +53,12 @@ namespace TorneLia.Tests
             }
         }
 
+        // Number of connections accepted so far.
+        public int Connections
+        {
+            get { return Volatile.Read(ref connections); }
+        }
+
         public void Dispose()
         {
             listener.Stop();
@@ -64,6 +72,7 @@ namespace TorneLia.Tests
                 while (true)
                 {
                     TcpClient client = await listener.AcceptTcpClientAsync();
+                    Interlocked.Increment(ref connections);
                     _ = Task.Run(() => serveClient(client));
                 }
             }
@@ -85,9 +94,11 @@ namespace TorneLia.Tests
                     string line;
                     while ((line = reader.ReadLine()) != null)
                     {
+                        string reply;
                         lock (lines)
                         {
                             lines.Add(line);
+                            reply = replies[Math.Min(lines.Count, replies.Length) - 1];
                         }
 
                         writer.Write(reply + "\r\n");

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -96,6 +97,35 @@ namespace TorneLia.Tests
             {
                 List<string> expected = new List<string> { expectedLine("Info", "while down", "alice", "") };
                 Assert.Equal(expected, listener.WaitForLines(1, TimeSpan.FromSeconds(15)));
+            }
+        }
+
+        [Fact]
+        public void FailedRepliesAreRetriedWithA5sPauseAfter100InARow()
+        {
+            // A busy reply, then unreadable ones, then acceptance.
+            List<string> replies = new List<string> { "503" };
+            replies.AddRange(Enumerable.Repeat("abc", 100));
+            replies.Add("200");
+
+            using (RecordingListener listener = new RecordingListener(0, replies.ToArray()))
+            {
+                Logger logger = configure(listener.Port);
+                logger.Info("retried");
+
+                // The first 100 tries come at once, then each further one after 5 s.
+                Assert.Equal(100, listener.WaitForLines(100, timeout).Count);
+                Thread.Sleep(1000);
+                Assert.Equal(100, listener.Lines.Count);
+                Assert.Equal(101, listener.WaitForLines(101, TimeSpan.FromSeconds(10)).Count);
+                Thread.Sleep(1000);
+                Assert.Equal(101, listener.Lines.Count);
+                Assert.Equal(102, listener.WaitForLines(102, TimeSpan.FromSeconds(10)).Count);
+                Assert.All(listener.Lines, line => Assert.Equal(expectedLine("Info", "retried", "alice", ""), line));
+
+                // Once the entry is accepted, the sender ends instead of reconnecting again and again.
+                Thread.Sleep(1000);
+                Assert.Equal(3, listener.Connections);
             }
         }
 
