@@ -155,36 +155,31 @@ namespace TorneLia
             {
                 case "AppId":
                 {
-                    string appId = Convert.ToString(propertyValue);
-                    target.AppId = appId;
+                    target.AppId = Convert.ToString(propertyValue);
                     break;
                 }
 
                 case "Category":
                 {
-                    string category = Convert.ToString(propertyValue);
-                    target.Category = category;
+                    target.Category = Convert.ToString(propertyValue);
                     break;
                 }
 
                 case "InstanceId":
                 {
-                    string instanceId = Convert.ToString(propertyValue);
-                    target.InstanceId = instanceId;
+                    target.InstanceId = Convert.ToString(propertyValue);
                     break;
                 }
 
                 case "UserId":
                 {
-                    string userId = Convert.ToString(propertyValue);
-                    target.UserId = userId;
+                    target.UserId = Convert.ToString(propertyValue);
                     break;
                 }
 
                 case "VersionNumber":
                 {
-                    string versionNumber = Convert.ToString(propertyValue);
-                    target.VersionNumber = versionNumber;
+                    target.VersionNumber = Convert.ToString(propertyValue);
                     break;
                 }
             }
