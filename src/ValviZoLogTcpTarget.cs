@@ -501,9 +501,7 @@ namespace TorneLia
 
             // Normalizing first leaves the final CRLF as the only line break, e.g. " a\r\nb "
             // becomes "log:a,b\r\n".
-            string logMessage = this.logMessageMethod + normalizedMessage + "\r\n";
-
-            return logMessage;
+            return this.logMessageMethod + normalizedMessage + "\r\n";
         }
 
         // Get HTTP status code from log server response.
