@@ -536,12 +536,12 @@ namespace TorneLia
         private string normalizeMessage(string message)
         {
             // Replace return-new line with comma.
-            string newLayout = message.Replace("\r\n", ",");
+            string normalizedMessage = message.Replace("\r\n", ",");
 
             // Remove first and last whitespaces.
-            newLayout = newLayout.Trim();
+            normalizedMessage = normalizedMessage.Trim();
 
-            return newLayout;
+            return normalizedMessage;
         }
 
         // Sets the log event with the key or value property.
